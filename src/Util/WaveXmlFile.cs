@@ -18,7 +18,7 @@ namespace Wave.Util {
 			xDoc.Load(xFileName);
 		}
 		/// <summary>
-		/// No file name is kept, so a later WriteXPath has no target file to write to.
+		/// No file name is kept, so WriteXPath changes only the document.
 		/// </summary>
 		public WaveXmlFile(StringWriter sw) {
 			xDoc = new XmlDocument();
@@ -30,9 +30,10 @@ namespace Wave.Util {
 				return null;
 			if (xDoc == null || xDoc.DocumentElement == null)
 				return null;
-			// The path is evaluated relative to the root element; when nothing matches, node is
-			// null.
+			// The path is evaluated relative to the root element.
 			node = xDoc.DocumentElement.SelectSingleNode(key);
+			if (node == null)
+				return null;
 			return node.InnerText;
 		}
 
@@ -45,7 +46,8 @@ namespace Wave.Util {
 			node = xDoc.DocumentElement.SelectSingleNode(key);
 			node.InnerText = data;
 			// Every write rewrites the whole file with four-space indentation.
-			this.FlushXmlDocumentToFile();
+			if (xFileName != null)
+				this.FlushXmlDocumentToFile();
 		}
 
 		private void FlushXmlDocumentToFile() {

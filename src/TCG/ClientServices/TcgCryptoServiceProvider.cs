@@ -312,10 +312,9 @@ namespace Wave.TCG.ClientServices
 		{
 			try
 			{	
-				// The container name is cleared so the random generator does not open a key
-				// container. This leaves Name returning null until the next load.
-				cspParams.KeyContainerName	= null;
-				rngCsp						= new RNGCryptoServiceProvider(cspParams);
+				// The random generator gets parameters of its own, with no key container, so the
+				// loaded key stays as it is.
+				rngCsp						= new RNGCryptoServiceProvider(new CspParameters(1, "Wave TCG Enabled CSP"));
 				byte[] result				= new byte[len];
 				
 				//generate random bytes
