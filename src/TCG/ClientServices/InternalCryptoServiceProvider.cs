@@ -22,7 +22,8 @@ namespace Wave.TCG.ClientServices
 			// Deleting a key set hands back no context.
 			if((flags & CRYPT_DELETEKEYSET) == 0)
 			{
-				hProv = prov;
+				hProv			= prov;
+				containerName	= keyName;
 			}
 		}
 
@@ -40,6 +41,12 @@ namespace Wave.TCG.ClientServices
 			{
 				Fail();
 			}
+			// The key pair is kept in the runtime's key store, which makes a pair only when it is
+			// first used: make it now, of the size asked for, as CryptGenKey does on the provider.
+			CspParameters cspParams		= new CspParameters(PROV_RSA_FULL, PROVIDER_NAME);
+			cspParams.KeyContainerName	= containerName;
+			cspParams.KeyNumber			= keyNumber;
+			new RSACryptoServiceProvider(flags >> 16, cspParams).ExportParameters(false);
 		}
 
 		public TcgKeyParameters GetProvParam(int keyNumber)
@@ -129,6 +136,7 @@ namespace Wave.TCG.ClientServices
 
 		private IntPtr	hProv		= IntPtr.Zero;
 		private IntPtr	hKey		= IntPtr.Zero;
+		private string	containerName;
 		private int		lastError	= 0;
 
 		#endregion
