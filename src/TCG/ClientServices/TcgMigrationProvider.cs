@@ -419,6 +419,13 @@ namespace Wave.TCG.ClientServices
 					try
 					{
 						Import(keyName, 1);
+						found = true;
+					}
+					catch
+					{
+					}
+					try
+					{
 						Import(keyName, 2);
 						found = true;
 					}
