@@ -45,7 +45,7 @@ namespace Wave.Util {
 				return;
 			node = xDoc.DocumentElement.SelectSingleNode(key);
 			node.InnerText = data;
-			// Every write rewrites the whole file with four-space indentation.
+			// With a file, every write rewrites the whole file with four-space indentation.
 			if (xFileName != null)
 				this.FlushXmlDocumentToFile();
 		}
