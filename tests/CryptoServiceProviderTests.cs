@@ -48,6 +48,8 @@ namespace Wave.TCG.ClientServices.Tests
 
 			CryptographicException e = Assert.Throws<CryptographicException>(() => new TcgCryptoServiceProvider().GenerateKey(name, 1024, BIND, 1, false, false));
 			Assert.Equal(unchecked((int)0x8009000F), e.HResult);
+			// A request refused before the container is opened leaves it too.
+			Assert.Throws<CryptographicException>(() => new TcgCryptoServiceProvider().GenerateKey(name, 1024, TcgCryptoServiceProvider.KEY_USAGE_STORAGE, 1, false, false));
 
 			TcgCryptoServiceProvider loaded = new TcgCryptoServiceProvider();
 			loaded.LoadKey(name, TcgCryptoServiceProvider.KEY_EXCHANGE);

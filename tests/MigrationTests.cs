@@ -115,6 +115,12 @@ namespace Wave.TCG.ClientServices.Tests
 
 			Exception missing = Assert.Throws<Exception>(() => migration.Import(NewKeyName()));
 			Assert.Equal("Key not found in the package", missing.Message);
+
+			// A key the platform no longer holds is not migrated.
+			TcgCryptoServiceProvider gone = NewKey(NewKeyName(), BIND, 1024);
+			RemoveKey(gone.UUID);
+			Exception notMigrated = Assert.Throws<Exception>(() => migration.Migrate(gone));
+			Assert.Equal("Key not migrated: no migration ticket or trusted key matches it", notMigrated.Message);
 		}
 
 		[Fact]

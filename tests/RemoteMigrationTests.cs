@@ -24,10 +24,12 @@ namespace Wave.TCG.ClientServices.Tests
 			probe.Stop();
 			server = new KtmServer.KtmServer(port);
 			WriteConfig(server.Url);
+			Trust(true);
 		}
 
 		public override void Dispose()
 		{
+			Trust(false);
 			server.Stop();
 			base.Dispose();
 		}
@@ -66,6 +68,21 @@ namespace Wave.TCG.ClientServices.Tests
 			return shown;
 		}
 
+		/// <summary>
+		/// Adds the server's certificate to the user's trusted roots, or takes it away.
+		/// </summary>
+		private void Trust(bool trusted)
+		{
+			X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+			store.Open(OpenFlags.ReadWrite);
+			X509Certificate2 cert = new X509Certificate2(Client().GetServerCertificate());
+			if (trusted)
+				store.Add(cert);
+			else
+				store.Remove(cert);
+			store.Close();
+		}
+
 		private ETSKTMService Client()
 		{
 			ETSKTMService ktm = new ETSKTMService();
@@ -93,6 +110,13 @@ namespace Wave.TCG.ClientServices.Tests
 			AnswerDialogs(false, () => cancelled = Assert.Throws<Exception>(() => migration.Migrate(name, 1)));
 			Assert.Equal("User cancelled", cancelled.Message);
 
+			// A server whose certificate is not trusted gets no key.
+			Trust(false);
+			Exception untrusted = null;
+			AnswerDialogs(true, () => untrusted = Assert.Throws<Exception>(() => migration.Migrate(name, 1)));
+			Assert.Equal("The migration authority's certificate is not trusted", untrusted.Message);
+			Trust(true);
+
 			AnswerDialogs(true, () => migration.Migrate(name, 1));
 			MpListItem[] list;
 			Client().Query(100, out list);
@@ -106,6 +130,11 @@ namespace Wave.TCG.ClientServices.Tests
 			Assert.Equal(new[] { "alice@LAB" }, shown);
 			Client().Query(100, out list);
 			Assert.Equal(2, list.Length);
+
+			// An https URL names a remote authority too.
+			WriteConfig("https" + server.Url.Substring(4));
+			AnswerDialogs(false, () => cancelled = Assert.Throws<Exception>(() => new TcgMigrationProvider().Migrate(NewKey(NewKeyName()))));
+			Assert.Equal("User cancelled", cancelled.Message);
 		}
 
 		[Fact]
@@ -131,6 +160,15 @@ namespace Wave.TCG.ClientServices.Tests
 			Exception missing = null;
 			AnswerDialogs(true, () => missing = Assert.Throws<Exception>(() => migration.Import(name, 2)));
 			Assert.Equal("Key not found in the package", missing.Message);
+
+			// A package that can't be imported, here one wrapped for a key this platform does not
+			// hold, is reported as it failed.
+			string other = NewKeyName();
+			Client().Upload("<MigrationPackage><Description>" + other + "1</Description><UUID>" + Guid.NewGuid()
+				+ "</UUID><ParentUUID>" + Guid.NewGuid() + "</ParentUUID></MigrationPackage>");
+			Exception failed = null;
+			AnswerDialogs(true, () => failed = Assert.Throws<Exception>(() => migration.Import(other)));
+			Assert.NotEqual("Key not found in the package", failed.Message);
 		}
 
 		[Fact]

@@ -1,9 +1,16 @@
-// STAND-IN for the CAPICOM COM library: a certificate imported from, and exported to, base64.
+// STAND-IN for the CAPICOM COM library: a certificate imported from, and exported to, base64, and
+// checked against the user's and the machine's trusted roots.
 using System;
+using System.Security.Cryptography.X509Certificates;
 
 namespace CAPICOM
 {
 	public enum CAPICOM_ENCODING_TYPE { CAPICOM_ENCODE_BASE64 = 0 }
+
+	public class CertificateStatus
+	{
+		public bool Result { get; internal set; }
+	}
 
 	public class CertificateClass
 	{
@@ -17,6 +24,16 @@ namespace CAPICOM
 		public string Export(CAPICOM_ENCODING_TYPE encodingType)
 		{
 			return Convert.ToBase64String(encoded);
+		}
+
+		/// <summary>
+		/// Result is true when the certificate is in time and chains to a trusted root.
+		/// </summary>
+		public CertificateStatus IsValid()
+		{
+			CertificateStatus status = new CertificateStatus();
+			status.Result = new X509Chain().Build(new X509Certificate2(encoded));
+			return status;
 		}
 	}
 }

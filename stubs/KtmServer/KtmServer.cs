@@ -31,11 +31,13 @@ namespace KtmServer
 		private readonly byte[] certificate;
 
 		/// <summary>
-		/// Starts the server: mono KtmServer.exe [port], 8731 if none is given.
+		/// Starts the server: mono KtmServer.exe [port], 8731 if none is given. Its certificate is
+		/// written to KtmServer.cer, for the client to trust.
 		/// </summary>
 		public static void Main(string[] args)
 		{
 			KtmServer server = new KtmServer(args.Length > 0 ? int.Parse(args[0]) : 8731);
+			File.WriteAllBytes("KtmServer.cer", server.certificate);
 			Console.WriteLine("Key transfer manager stand-in listening at " + server.Url);
 			Thread.Sleep(Timeout.Infinite);
 		}

@@ -33,6 +33,7 @@ namespace Wave.TCG.ClientServices
 
 		public void GenerateKey(string keyName, int keySize, int keyUsage, int storageType, bool migratory, bool passwordProtect)
 		{
+			bool created = false;
 			try
 			{
 				#region Validate and Set Usage Parameters
@@ -95,6 +96,7 @@ namespace Wave.TCG.ClientServices
 				// set, and the parameters must be set before GenKey so the scheme and usage take
 				// effect.
 				icsp.AcquireContext(keyName, CRYPT_NEWKEYSET);
+				created = true;
 				icsp.SetProvParam(tcgKeyParams, keyNumber);
 				icsp.GenKey(keyNumber, createFlags);
 
@@ -119,8 +121,8 @@ namespace Wave.TCG.ClientServices
 					"): " + e.ToString());
 				try
 				{
-					//delete the key container
-					if(icsp.LastError != NTE_EXIST)
+					//delete the key container this call created
+					if(created)
 						icsp.AcquireContext(keyName, CRYPT_DELETEKEYSET);
 				}
 				catch{}
@@ -131,7 +133,7 @@ namespace Wave.TCG.ClientServices
 				log.SetError("TcgCryptoServiceProvider(GenerateKey): Caught unexpected exception: " + e.ToString());
 				try
 				{
-					if (icsp.LastError != NTE_EXIST) //NTE_EXIST == 0x8009000F
+					if (created)
 						icsp.AcquireContext(keyName, CRYPT_DELETEKEYSET);
 				}
 				catch{}
@@ -176,6 +178,10 @@ namespace Wave.TCG.ClientServices
 			{
 				log.SetError("TcgCryptoServiceProvider(LoadKey): Caught unexpected exception: " + e.ToString());
 				throw e;
+			}
+			finally
+			{
+				icsp.ReleaseContext();
 			}
 		}
 

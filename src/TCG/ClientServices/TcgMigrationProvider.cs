@@ -48,7 +48,7 @@ namespace Wave.TCG.ClientServices
 				migrationPath = tcgCfg.KtmUrl;
 			}
 
-			if(migrationPath.ToLower().TrimStart(null).StartsWith("http:"))
+			if(migrationPath.ToLower().TrimStart(null).StartsWith("http"))
 			{
 				localArchive = false;
 			}
@@ -66,6 +66,7 @@ namespace Wave.TCG.ClientServices
 
         public void Migrate(TcgCryptoServiceProvider csp)
 		{
+			bool migrated = false;
 			try
 			{
 				if (localArchive == false) // Use remote M.A.
@@ -141,6 +142,10 @@ namespace Wave.TCG.ClientServices
 
 						ktmCert = ktmInst.GetServerCertificate();
 						c.Import(Convert.ToBase64String(ktmCert));
+						if (!c.IsValid().Result)
+						{
+							throw new SecurityException("The migration authority's certificate is not trusted");
+						}
 
 						try
 						{
@@ -263,6 +268,7 @@ namespace Wave.TCG.ClientServices
 											try
 											{
 												ktmInst.Upload(migrPkg.XmlBlob);
+												migrated = true;
 												break;
 											}
 											catch
@@ -289,7 +295,7 @@ namespace Wave.TCG.ClientServices
 					}
 					catch
 					{
-						throw new System.Exception("Generic error!");
+						throw;
 					}
 					
 					
@@ -352,6 +358,7 @@ namespace Wave.TCG.ClientServices
 										string tmpMigKeyName = k.ContainerName + csp.KeyNumber.ToString();
 										migrPkg = migrMgr.ExportMigrationPackage2(k, tmpMigKeyName, 0);
 										locKtm.UploadMP(migrPkg.XmlBlob);
+										migrated = true;
 										break;
 									}
 								}
@@ -362,6 +369,10 @@ namespace Wave.TCG.ClientServices
 					}
 				}
 
+				if (!migrated)
+				{
+					throw new System.Exception("Key not migrated: no migration ticket or trusted key matches it");
+				}
 			}
 			catch(Exception e)
 			{
@@ -421,16 +432,18 @@ namespace Wave.TCG.ClientServices
 						Import(keyName, 1);
 						found = true;
 					}
-					catch
+					catch(Exception e)
 					{
+						if (e.Message != "Key not found in the package") throw;
 					}
 					try
 					{
 						Import(keyName, 2);
 						found = true;
 					}
-					catch
+					catch(Exception e)
 					{
+						if (e.Message != "Key not found in the package") throw;
 					}
 				}
 				else
@@ -854,7 +867,7 @@ namespace Wave.TCG.ClientServices
 								}
 								catch
 								{
-
+									throw;
 								}
 							}
 						}
@@ -883,6 +896,7 @@ namespace Wave.TCG.ClientServices
 					}
 					catch
 					{
+						throw;
 					}
 				}
 				else
