@@ -159,7 +159,7 @@ namespace Wave.TCG.ClientServices
 				catch
 				{
 					//The key is not in the user store, try machine storage
-					icsp.AcquireContext(keyName, KEY_USAGE_SIGNING);
+					icsp.AcquireContext(keyName, CRYPT_MACHINE_KEYSET);
 				}
 				tcgKeyParams	= icsp.GetProvParam(keyNumber);
 				icsp.ReleaseContext();
@@ -295,8 +295,8 @@ namespace Wave.TCG.ClientServices
 			object					keyObject		= key;
 			// Data is sealed to the current values of the chosen PCRs, so UnSeal only works while
 			// the platform is in that same state.
-			byte[]					cryptText		= (byte[])((Array)crypt.SealWithKeyUsingCurrentPcrs(ref keyObject, 
-				(Array)plainText, (Array)pcrs, (Array)this.sealingSecret));
+			byte[]					cryptText		= (byte[])crypt.SealWithKeyUsingCurrentPcrs(ref keyObject, 
+				plainText, pcrs, this.sealingSecret);
 		
 			return cryptText;
 		}
@@ -308,8 +308,8 @@ namespace Wave.TCG.ClientServices
 			CTrustedKey				key				= keyCollection.Find(this.UUID.ToString());
 			CryptoMgrClass			crypt			= new CryptoMgrClass();
 			object					keyObject		= key;
-			byte[]					plainText		= (byte[])((Array)crypt.UnsealWithKey(ref keyObject, 
-				(Array)this.sealingSecret, (Array)cryptText));
+			byte[]					plainText		= (byte[])crypt.UnsealWithKey(ref keyObject, 
+				this.sealingSecret, cryptText);
 
 			return plainText;
 		}
@@ -351,7 +351,7 @@ namespace Wave.TCG.ClientServices
 			Array					quoteArray;
 			// tbqData receives the data that was signed, and the return value is the signature
 			// over it. Both cover xData and the PCRs listed in pcrs.
-			crypt.QuoteWithKeyEx(ref keyObject, (Array)xData, (Array)pcrs, out tbqArray, out quoteArray);
+			crypt.QuoteWithKeyEx(ref keyObject, xData, pcrs, out tbqArray, out quoteArray);
 
 			tbqData									= (byte[])tbqArray;
 			byte[]					quote			= (byte[])quoteArray;
@@ -459,9 +459,9 @@ namespace Wave.TCG.ClientServices
 		private const int CRYPT_USER_PROTECTED	= 0x2;
 		private const int CRYPT_NEWKEYSET		= 0x8;
 		private const int CRYPT_DELETEKEYSET	= 0x10;
+		private const int CRYPT_MACHINE_KEYSET	= 0x20;
 		/// <summary>
-		/// This is the error code for a key container that already exists. GenerateKey checks it to
-		/// avoid deleting a container it did not create.
+		/// This is the error code for a key container that already exists.
 		/// </summary>
 		private const int NTE_EXIST				= unchecked((int)0x8009000F);
 

@@ -236,7 +236,7 @@ namespace Wave.TCG.ClientServices
 								tmpInt = ((tmpKeyStr[x + 1] - 'a') + 0xA);
 							}
 
-							tmpByte[x/2] = (byte)((byteInt * (16)) + tmpInt);
+							tmpByte[x/2] = (byte)((byteInt * 16) + tmpInt);
 						}
 
 						string publicKeyFormatted = System.Convert.ToBase64String(tmpByte, 0, keySize);
@@ -252,11 +252,9 @@ namespace Wave.TCG.ClientServices
 								migrMgr.SetMigrationTicket(migrTicket);
 								MigrationManager.ITrustedKeyCollection kList = migrMgr.GetTrustedKeyCollection();
 								MigrationManager.ITrustedKeyEnum kpEnum = kList.Enum();
-								int tktKeyCount = kList.Count;
 								for (int y = 0; y < kList.Count; y++)
 								{
 									MigrationManager.CTrustedKey k = kpEnum.Next();
-									string q = k.ContainerName;
 									if (csp.Name == k.ContainerName)
 									{
 										string targetUUID = csp.UUID.ToString().ToUpper();
@@ -344,11 +342,9 @@ namespace Wave.TCG.ClientServices
 							migrMgr.SetMigrationTicket(migrTicket);
 							MigrationManager.ITrustedKeyCollection kList = migrMgr.GetTrustedKeyCollection();
 							MigrationManager.ITrustedKeyEnum kpEnum = kList.Enum();
-							int tktKeyCount = kList.Count;
 							for (int y = 0; y < kList.Count; y++)
 							{
 								MigrationManager.CTrustedKey k = kpEnum.Next();
-								string q = k.ContainerName;
 								if (csp.Name == k.ContainerName)
 								{
 									string targetUUID = csp.UUID.ToString().ToUpper();
@@ -600,7 +596,7 @@ namespace Wave.TCG.ClientServices
 							MigrationManager.ITrustedKeyCollection trustedKeys = migrMgr.GetTrustedKeyCollection();
 							MigrationManager.CTrustedKey trustKey = trustedKeys.Find(tmpUUID.InnerText);
 							XmlNode pkgID = cInfo.SelectSingleNode("pkgID");
-							string ASNKey =  ((MigrationManager.CTrustedKey)trustKey).B64ASN1EncodedPublicKey;
+							string ASNKey = trustKey.B64ASN1EncodedPublicKey;
 							string Blob = String.Empty;
 							locKtm.DowloadMP(pkgID.InnerText, null, null, null, ASNKey, null, out Blob);
 							MigrationManager.CMigrationPackageClass migPkg = new MigrationManager.CMigrationPackageClass();
@@ -763,7 +759,6 @@ namespace Wave.TCG.ClientServices
 								{
 									
 									string tmpDesc = item.description;
-									string tmpKeyUUID = item.keyUUID;
 									string tmpParentUUID = item.parentUUID;
 									string tmpPckUUID = item.pkgID;
 									if (tmpDesc == tmpKeyName )
@@ -772,7 +767,7 @@ namespace Wave.TCG.ClientServices
 									    found = true;
 									    MigrationManager.ITrustedKeyCollection trustedKeys = migrMgr.GetTrustedKeyCollection();
 									    MigrationManager.CTrustedKey trustKey = trustedKeys.Find(tmpParentUUID);
-										string ASNKey =  ((MigrationManager.ITrustedKey)trustKey).B64ASN1EncodedPublicKey;
+										string ASNKey = trustKey.B64ASN1EncodedPublicKey;
 										string Blob = String.Empty;
 										ktmInst.Download(tmpPckUUID, null, null, null, Convert.FromBase64String(ASNKey), null, out Blob);
 
@@ -924,7 +919,7 @@ namespace Wave.TCG.ClientServices
 							MigrationManager.ITrustedKeyCollection trustedKeys = migrMgr.GetTrustedKeyCollection();
 							MigrationManager.CTrustedKey trustKey = trustedKeys.Find(tmpUUID.InnerText);
 							XmlNode pkgID = cInfo.SelectSingleNode("pkgID");
-							string ASNKey =  ((MigrationManager.CTrustedKey)trustKey).B64ASN1EncodedPublicKey;
+							string ASNKey = trustKey.B64ASN1EncodedPublicKey;
 							string Blob = String.Empty;
 							locKtm.DowloadMP(pkgID.InnerText, null, null, null, ASNKey, null, out Blob);
 
